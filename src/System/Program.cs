@@ -92,7 +92,7 @@ GO";
                 if (service.ServiceState == ServiceState.Running)
                 {
                     service.Stop();
-                    while (service.ServiceState == ServiceState.Running)
+                    while (service.ServiceState != ServiceState.Stopped)
                         service.Refresh();
                     service.Start();
                     while (service.ServiceState == ServiceState.Stopped)
