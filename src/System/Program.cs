@@ -7,7 +7,7 @@ namespace JallaTia
     internal class Program
     {
         #region ServerName Information
-        static string ServerName = System.Environment.MachineName + @"\SQLEXPRESS";
+        static string ServerName = Environment.MachineName + @"\SQLEXPRESS";
         #endregion
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
@@ -58,7 +58,7 @@ GO";
                 srv.ConnectionContext.ConnectionString = getConnectionString("master");
                 srv.ConnectionContext.Connect();
                 srv.Settings.LoginMode =
-                    Microsoft.SqlServer.Management.Smo.ServerLoginMode.Mixed;
+                    ServerLoginMode.Mixed;
                 Login loginObj = new Login(srv, "sa");
                 loginObj.LoginType = LoginType.SqlLogin;
                 loginObj.PasswordExpirationEnabled = false;
